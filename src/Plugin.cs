@@ -63,6 +63,8 @@ public sealed class Plugin : BaseUnityPlugin
         if (!headless)
         {
             ClientView.Enabled = true;
+            new Terminal.ConsoleCommand("bounty_kill", "[creature] report a kill to the bounty board", args => args.Context.AddString(args.Length < 2 ? "Usage: bounty_kill [creature]" : ClientView.ReportKill(args[1]) ? "Sent." : "Not sent."));
+            new Terminal.ConsoleCommand("bounty_deliver", "[item] [amount] hand items in to the bounty board", args => args.Context.AddString(args.Length < 3 || !int.TryParse(args[2], out var amount) ? "Usage: bounty_deliver [item] [amount]" : ClientView.Deliver(args[1], amount) ? "Sent." : "Not sent."));
             SignGroup = PatchGroup.Apply(Mod, "Signs", Patches.SignPatches.All);
             if (!SignGroup.Applied)
             {
