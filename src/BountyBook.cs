@@ -52,7 +52,6 @@ namespace PeldeBex.BountyBoard
 
         private const byte SaveVersion = 1;
         private const int MaxSaveBytes = 1 << 17;
-        private const int MaxStringBytes = 200;
 
         private enum Finish { Applied, Released, Expired }
 
@@ -245,10 +244,10 @@ namespace PeldeBex.BountyBoard
                 w.Write((byte)_active.Count);
                 foreach (var b in _active)
                 {
-                    w.Write(b.Id); w.Write((byte)b.Kind); WriteString(w, b.Target);
+                    w.Write(b.Id); w.Write((byte)b.Kind); BountyWire.WriteString(w, b.Target);
                     w.Write(b.Required); w.Write(b.Progress); w.Write(b.Coins);
                     w.Write((byte)b.Contributors.Count);
-                    foreach (string name in b.Contributors) WriteString(w, name);
+                    foreach (string name in b.Contributors) BountyWire.WriteString(w, name);
                 }
                 w.Flush();
                 return ms.ToArray();
@@ -362,7 +361,7 @@ namespace PeldeBex.BountyBoard
         {
             var b = new Bounty { Id = r.ReadInt64() };
             byte kind = r.ReadByte();
-            b.Target = ReadString(r, BountyRules.MaxTargetChars);
+            b.Target = BountyWire.ReadString(r, BountyRules.MaxTargetChars);
             b.Required = r.ReadInt32();
             b.Progress = r.ReadInt32();
             b.Coins = r.ReadInt32();
@@ -377,28 +376,11 @@ namespace PeldeBex.BountyBoard
             if (count > BountyRules.MaxContributors) throw new InvalidDataException("Too many contributors.");
             for (int i = 0; i < count; i++)
             {
-                string name = ReadString(r, BountyRules.MaxPlayerNameChars);
+                string name = BountyWire.ReadString(r, BountyRules.MaxPlayerNameChars);
                 if (name != BountyRules.CleanPlayerName(name) || !b.AddContributor(name))
                     throw new InvalidDataException("Bad contributor.");
             }
             return b;
-        }
-
-        private static void WriteString(BinaryWriter w, string value)
-        {
-            byte[] bytes = Encoding.UTF8.GetBytes(value ?? "");
-            if (bytes.Length > MaxStringBytes) throw new ArgumentException("String too long to save.");
-            w.Write((ushort)bytes.Length);
-            w.Write(bytes);
-        }
-
-        private static string ReadString(BinaryReader r, int maxChars)
-        {
-            int len = r.ReadUInt16();
-            if (len > MaxStringBytes || len > r.BaseStream.Length - r.BaseStream.Position) throw new InvalidDataException("Bad string length.");
-            string s = Encoding.UTF8.GetString(r.ReadBytes(len));
-            if (s.Length > maxChars) throw new InvalidDataException("String too long.");
-            return s;
         }
 
         private struct RequestKey : IEquatable<RequestKey>

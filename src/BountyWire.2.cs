@@ -255,7 +255,7 @@ namespace PeldeBex.BountyBoard
             catch (Exception) { return false; }
         }
 
-        private static void WriteString(BinaryWriter w, string value)
+        internal static void WriteString(BinaryWriter w, string value)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(value ?? "");
             // The ushort prefix can hold this, because MaxStringBytes is far below 65535.
@@ -263,7 +263,7 @@ namespace PeldeBex.BountyBoard
             w.Write((ushort)bytes.Length);
             w.Write(bytes);
         }
-        private static string ReadString(BinaryReader r, int maxChars)
+        internal static string ReadString(BinaryReader r, int maxChars)
         {
             int len = r.ReadUInt16();
             // Checked against the bytes left before reading, because ReadBytes would otherwise
