@@ -70,21 +70,15 @@ namespace PeldeBex.BountyBoard
         }
 
         private readonly List<Bounty> _active = new List<Bounty>();
-        private readonly IReadOnlyList<Bounty> _activeView;
-        private readonly Dictionary<RequestKey, Reservation> _live = new Dictionary<RequestKey, Reservation>();
-        private readonly Dictionary<RequestKey, Finished> _finished = new Dictionary<RequestKey, Finished>();
-        private readonly Queue<RequestKey> _finishedOrder = new Queue<RequestKey>();
+        private readonly Dictionary<(long Sender, int Id), Reservation> _live = new Dictionary<(long Sender, int Id), Reservation>();
+        private readonly Dictionary<(long Sender, int Id), Finished> _finished = new Dictionary<(long Sender, int Id), Finished>();
+        private readonly Queue<(long Sender, int Id)> _finishedOrder = new Queue<(long Sender, int Id)>();
         private long _nextId = 1;
         private long _nextPayoutId = 1;
         private int _lastDay = -1;
         private bool _syncDirty;
 
-        public BountyBook()
-        {
-            _activeView = _active.AsReadOnly();
-        }
-
-        public IReadOnlyList<Bounty> Active { get { return _activeView; } }
+        public IReadOnlyList<Bounty> Active { get { return _active; } }
         public int Count { get { return _active.Count; } }
         public int LastDay { get { return _lastDay; } }
         public bool SyncDirty { get { return _syncDirty; } }
@@ -141,7 +135,7 @@ namespace PeldeBex.BountyBoard
             Expire(now);
             if (amount < 1 || amount > BountyRules.MaxDeliverAmount || bountyId <= 0) return Reserved(ReserveStatus.Invalid, 0);
 
-            var key = new RequestKey(sender, requestId);
+            var key = (sender, requestId);
             Reservation live;
             if (_live.TryGetValue(key, out live))
                 return live.BountyId == bountyId ? Reserved(ReserveStatus.Repeated, live.Amount) : Reserved(ReserveStatus.Invalid, 0);
@@ -166,7 +160,7 @@ namespace PeldeBex.BountyBoard
         public ConfirmResult Confirm(long sender, int requestId, int amount, string name, double now)
         {
             Expire(now);
-            var key = new RequestKey(sender, requestId);
+            var key = (sender, requestId);
             Reservation live;
             if (_live.TryGetValue(key, out live))
             {
@@ -188,7 +182,7 @@ namespace PeldeBex.BountyBoard
         public bool Release(long sender, int requestId, double now)
         {
             Expire(now);
-            var key = new RequestKey(sender, requestId);
+            var key = (sender, requestId);
             Reservation live;
             if (!_live.TryGetValue(key, out live)) return false;
             _live.Remove(key);
@@ -244,8 +238,7 @@ namespace PeldeBex.BountyBoard
                 w.Write((byte)_active.Count);
                 foreach (var b in _active)
                 {
-                    w.Write(b.Id); w.Write((byte)b.Kind); BountyWire.WriteString(w, b.Target);
-                    w.Write(b.Required); w.Write(b.Progress); w.Write(b.Coins);
+                    BountyWire.WriteView(w, b.ToView());
                     w.Write((byte)b.Contributors.Count);
                     foreach (string name in b.Contributors) BountyWire.WriteString(w, name);
                 }
@@ -339,7 +332,7 @@ namespace PeldeBex.BountyBoard
             return new Completion { Bounty = b, Contributors = new List<string>(b.Contributors) };
         }
 
-        private void Remember(RequestKey key, Finish state, long bountyId, int amount)
+        private void Remember((long Sender, int Id) key, Finish state, long bountyId, int amount)
         {
             if (!_finished.ContainsKey(key)) _finishedOrder.Enqueue(key);
             _finished[key] = new Finished { State = state, BountyId = bountyId, Amount = amount };
@@ -359,19 +352,10 @@ namespace PeldeBex.BountyBoard
         // Throws InvalidDataException on any out-of-range field; Load turns that into false.
         private static Bounty ReadBounty(BinaryReader r)
         {
-            var b = new Bounty { Id = r.ReadInt64() };
-            byte kind = r.ReadByte();
-            b.Target = BountyWire.ReadString(r, BountyRules.MaxTargetChars);
-            b.Required = r.ReadInt32();
-            b.Progress = r.ReadInt32();
-            b.Coins = r.ReadInt32();
+            BountyView v = BountyWire.ReadView(r);
             // A bounty at its count would have left the board.
-            if (b.Id <= 0 || kind > 1 || !BountyRules.ValidTarget(b.Target)
-                || b.Required < 1 || b.Required > BountyRules.HardMaxCount
-                || b.Progress < 0 || b.Progress >= b.Required
-                || b.Coins < 1 || b.Coins > BountyRules.HardMaxCoins)
-                throw new InvalidDataException("Bad bounty.");
-            b.Kind = (BountyKind)kind;
+            if (v.Progress >= v.Required) throw new InvalidDataException("Bad bounty.");
+            var b = new Bounty { Id = v.Id, Kind = v.Kind, Target = v.Target, Required = v.Required, Progress = v.Progress, Coins = v.Coins };
             int count = r.ReadByte();
             if (count > BountyRules.MaxContributors) throw new InvalidDataException("Too many contributors.");
             for (int i = 0; i < count; i++)
@@ -381,16 +365,6 @@ namespace PeldeBex.BountyBoard
                     throw new InvalidDataException("Bad contributor.");
             }
             return b;
-        }
-
-        private struct RequestKey : IEquatable<RequestKey>
-        {
-            public readonly long Sender;
-            public readonly int Id;
-            public RequestKey(long sender, int id) { Sender = sender; Id = id; }
-            public bool Equals(RequestKey other) { return Sender == other.Sender && Id == other.Id; }
-            public override bool Equals(object obj) { return obj is RequestKey && Equals((RequestKey)obj); }
-            public override int GetHashCode() { return unchecked(Sender.GetHashCode() * 397 ^ Id); }
         }
     }
 }

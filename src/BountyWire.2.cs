@@ -200,7 +200,7 @@ namespace PeldeBex.BountyBoard
             return ok;
         }
 
-        private static void WriteView(BinaryWriter w, BountyView v)
+        internal static void WriteView(BinaryWriter w, BountyView v)
         {
             w.Write(v.Id); w.Write((byte)v.Kind); WriteString(w, v.Target);
             w.Write(v.Required); w.Write(v.Progress); w.Write(v.Coins);
@@ -208,7 +208,7 @@ namespace PeldeBex.BountyBoard
         /// <summary>
         /// Throws InvalidDataException on any out-of-range field. TryRead turns that into false.
         /// </summary>
-        private static BountyView ReadView(BinaryReader rd)
+        internal static BountyView ReadView(BinaryReader rd)
         {
             long id = rd.ReadInt64();
             byte kind = rd.ReadByte();
