@@ -18,6 +18,8 @@ namespace PeldeBex.BountyBoard.Tests
             foreach (var key in new[] { "Enabled", "DebugLogging", "ActiveBounties", "RotateDaily", "KillPool", "DeliverPool", "Share", "MaxCoinsPerBounty" })
                 Assert.Contains(key + " = ", cfg);
             Assert.True(Plugin.Handshake.Applied && Plugin.Network.Applied && Plugin.KillGroup.Applied && Plugin.SignGroup.Applied);
+            // A mistyped number is refused and the world goes on.
+            Assert.Contains("[host] frames needs a whole number.", host.Do("frames x"));
         }
 
         [Fact]

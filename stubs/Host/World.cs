@@ -134,6 +134,7 @@ namespace Host
                 }
             }
             catch (IndexOutOfRangeException) { Console.WriteLine($"[host] {args[0]} needs more words."); }
+            catch (Exception e) when (e is FormatException || e is OverflowException) { Console.WriteLine($"[host] {args[0]} needs a whole number."); }
             return true;
         }
 
