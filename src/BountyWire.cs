@@ -67,13 +67,13 @@ namespace PeldeBex.BountyBoard
                 // Initializer reads run left to right, in the same order EncodeKill writes the
                 // fields.
                 r = new KillReport { KillUser = rd.ReadInt64(), KillId = rd.ReadUInt32() };
-                r.Creature = ReadString(rd, 64);
+                r.Creature = ReadString(rd, BountyRules.MaxTargetChars);
                 if (!BountyRules.ValidTarget(r.Creature)) return false;
                 int count = rd.ReadByte();
                 if (count > MaxReportPlayers) return false;
                 // Names are passed through CleanPlayerName as they are read, so callers only see
                 // cleaned names.
-                for (int i = 0; i < count; i++) r.Players.Add(BountyRules.CleanPlayerName(ReadString(rd, 40)));
+                for (int i = 0; i < count; i++) r.Players.Add(BountyRules.CleanPlayerName(ReadString(rd, BountyRules.MaxPlayerNameChars)));
                 return true;
             });
             result = ok ? r : null;
@@ -86,7 +86,7 @@ namespace PeldeBex.BountyBoard
             {
                 r = new DeliverRequest { RequestId = rd.ReadInt32(), BountyId = rd.ReadInt64(), Amount = rd.ReadInt32() };
                 // 1000 is the same cap that Begin and StartHandIn apply to the offered amount.
-                return r.BountyId > 0 && r.Amount >= 1 && r.Amount <= 1000;
+                return r.BountyId > 0 && r.Amount >= 1 && r.Amount <= BountyRules.MaxDeliverAmount;
             });
             result = ok ? r : null;
             return ok;
@@ -102,7 +102,7 @@ namespace PeldeBex.BountyBoard
                 // 0..8.
                 if (reason > 8) return false;
                 r.Reason = (DeliverReason)reason;
-                if (r.Accepted < 0 || r.Accepted > 1000) return false;
+                if (r.Accepted < 0 || r.Accepted > BountyRules.MaxDeliverAmount) return false;
                 // Accepted is above 0 exactly when Reason is None. A refusal with a count, or an
                 // acceptance with a reason, is rejected.
                 return r.Accepted > 0 == (r.Reason == DeliverReason.None);
@@ -116,7 +116,7 @@ namespace PeldeBex.BountyBoard
             bool ok = TryRead(data, rd =>
             {
                 r = new DeliverConfirm { RequestId = rd.ReadInt32(), Amount = rd.ReadInt32() };
-                return r.Amount >= 1 && r.Amount <= 1000;
+                return r.Amount >= 1 && r.Amount <= BountyRules.MaxDeliverAmount;
             });
             result = ok ? r : null;
             return ok;
@@ -150,8 +150,8 @@ namespace PeldeBex.BountyBoard
                 m = new PayoutMessage { PayoutId = rd.ReadInt64(), Coins = rd.ReadInt32(), Total = rd.ReadInt32(), Recipients = rd.ReadInt32() };
                 m.Bounty = ReadView(rd);
                 // Total must cover Coins. For example, Coins 40 with Total 30 is rejected.
-                return m.PayoutId > 0 && m.Coins >= 1 && m.Coins <= 10000 &&
-                       m.Total >= m.Coins && m.Total <= 10000 &&
+                return m.PayoutId > 0 && m.Coins >= 1 && m.Coins <= BountyRules.HardMaxCoins &&
+                       m.Total >= m.Coins && m.Total <= BountyRules.HardMaxCoins &&
                        m.Recipients >= 1 && m.Recipients <= 1000;
             });
             result = ok ? m : null;
@@ -172,7 +172,7 @@ namespace PeldeBex.BountyBoard
                 m = new NoticeMessage { Total = rd.ReadInt32(), Share = rd.ReadInt32(), Recipients = rd.ReadInt32(), Unclaimed = rd.ReadBoolean() };
                 m.Bounty = ReadView(rd);
                 // Zero is allowed here, unlike in a payout. Share may not exceed Total.
-                return m.Total >= 0 && m.Total <= 10000 &&
+                return m.Total >= 0 && m.Total <= BountyRules.HardMaxCoins &&
                        m.Share >= 0 && m.Share <= m.Total && m.Recipients >= 0 && m.Recipients <= 1000;
             });
             result = ok ? m : null;
@@ -212,12 +212,12 @@ namespace PeldeBex.BountyBoard
         {
             long id = rd.ReadInt64();
             byte kind = rd.ReadByte();
-            string target = ReadString(rd, 64);
+            string target = ReadString(rd, BountyRules.MaxTargetChars);
             int required = rd.ReadInt32(), progress = rd.ReadInt32(), coins = rd.ReadInt32();
             // Progress may equal Required but not exceed it.
             if (id <= 0 || kind > 1 || !BountyRules.ValidTarget(target) ||
-                required < 1 || required > 1000 ||
-                progress < 0 || progress > required || coins < 1 || coins > 10000)
+                required < 1 || required > BountyRules.HardMaxCount ||
+                progress < 0 || progress > required || coins < 1 || coins > BountyRules.HardMaxCoins)
                 throw new InvalidDataException("Bad bounty.");
             return new BountyView(id, (BountyKind)kind, target, required, progress, coins);
         }

@@ -221,7 +221,7 @@ namespace PeldeBex.BountyBoard
 
                 // Example: a stack of 50, maxAmount int.MaxValue and 30 remaining gives 30. The
                 // 1000 cap matches the wire limit.
-                int offered = Math.Min(Math.Min(item.m_stack, maxAmount), Math.Min(bounty.Remaining, 1000));
+                int offered = Math.Min(Math.Min(item.m_stack, maxAmount), Math.Min(bounty.Remaining, BountyRules.MaxDeliverAmount));
                 if (offered < 1) return false;
 
                 // Nothing leaves the inventory yet. Removal waits for the server to accept.

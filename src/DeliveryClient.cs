@@ -78,7 +78,7 @@ namespace PeldeBex.BountyBoard
         /// inventory, unequipped, and the bounty asks for this item.</summary>
         public DeliverRequest Begin(long bountyId, object item, int offered, double now)
         {
-            if (Busy || item == null || offered < 1 || offered > 1000) return null;
+            if (Busy || item == null || offered < 1 || offered > BountyRules.MaxDeliverAmount) return null;
 
             int id = _nextRequestId;
             // Ids wrap from int.MaxValue to 1, skipping 0 and negative values.

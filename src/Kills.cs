@@ -30,7 +30,7 @@ internal static class Kills
         foreach (var info in znet.GetPlayerList())
         {
             // At most 8 players are credited.
-            if (credited.Count >= 8) break;
+            if (credited.Count >= BountyWire.MaxReportPlayers) break;
             if (string.IsNullOrEmpty(info.m_name)) continue;
             // The attacker flag is keyed by the raw name, but the cleaned name is what gets
             // credited. Two names that clean alike count once.

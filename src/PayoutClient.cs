@@ -25,7 +25,7 @@ internal sealed class PayoutClient
     public PayoutOutcome Receive(PayoutMessage message, Func<int, bool> apply)
     {
         // Coins outside 1..10000, or an id of 0 or less, is refused with no ack.
-        if (message == null || message.PayoutId <= 0 || message.Coins < 1 || message.Coins > 10000)
+        if (message == null || message.PayoutId <= 0 || message.Coins < 1 || message.Coins > BountyRules.HardMaxCoins)
             return new PayoutOutcome { Rejected = true };
         // An already applied payout is acked again so the sender can stop resending, and nothing
         // is paid.

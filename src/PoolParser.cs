@@ -37,7 +37,7 @@ internal static class PoolParser
         // Blank text gives no entries and no warnings.
         if (string.IsNullOrWhiteSpace(text)) return result;
         // Text that is too long is ignored whole, not cut.
-        if (text.Length > 4096)
+        if (text.Length > BountyRules.MaxPoolTextChars)
         {
             result.Warnings.Add("The pool is longer than 4096 characters and was ignored.");
             return result;
@@ -49,7 +49,7 @@ internal static class PoolParser
             var entryText = raw.Trim();
             if (entryText.Length == 0) continue;
             // Only accepted entries count, so skipped ones do not use up the 64.
-            if (result.Entries.Count >= 64)
+            if (result.Entries.Count >= BountyRules.MaxPoolEntries)
             {
                 result.Warnings.Add("More than 64 entries. The rest were ignored.");
                 break;
@@ -74,7 +74,7 @@ internal static class PoolParser
             }
             // NumberStyles.None refuses signs and group separators, so +40 fails.
             if (!int.TryParse(parts[2].Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var coins)
-                || coins < 1 || coins > 10000)
+                || coins < 1 || coins > BountyRules.HardMaxCoins)
             {
                 result.Warnings.Add($"Skipped '{Shorten(entryText)}': the coins must be a number from 1 to 10000.");
                 continue;
@@ -110,7 +110,7 @@ internal static class PoolParser
         }
         // 8-3 fails because max is below min, and 0 fails because min must be at least 1.
         return min >= 1 && max >= min
-            && max <= 1000;
+            && max <= BountyRules.HardMaxCount;
     }
 
     private static string Shorten(string text) => text.Length <= 40 ? text : text.Substring(0, 40) + "...";
