@@ -19,7 +19,7 @@ namespace PeldeBex.BountyBoard
         public static readonly DeliveryClient Delivery = new DeliveryClient(TryRemove, new System.Random().Next(1, 1 << 24));
         public static bool Enabled;
 
-        private static readonly System.Collections.Generic.Dictionary<string, string> NameCache = new System.Collections.Generic.Dictionary<string, string>();
+        private static readonly Dictionary<string, string> NameCache = new Dictionary<string, string>();
         private static int _renderedVersion = -1;
         private static int _renderedMax = -1;
         private static string _rendered;
